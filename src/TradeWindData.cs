@@ -2,15 +2,6 @@ using System.Collections.Generic;
 
 namespace TradeWind
 {
-    public enum TradeWindPhase
-    {
-        NotStarted,
-        Loading,
-        Cruising,
-        Unloading,
-        Complete
-    }
-
     /// <summary>
     /// One cargo stack: the item prefab name and its count.
     /// </summary>

@@ -26,11 +26,18 @@ namespace TradeWind
                 "Attack", "AttackHold", "SecondaryAttack", "SecondaryAttackHold", "Block", "BlockHold", "Dodge", "Use", "Hide", "Sit",
             };
 
-        [HarmonyPatch(typeof(ZInput), "GetButton")]
-        [HarmonyPatch(typeof(ZInput), "GetButtonDown")]
-        [HarmonyPatch(typeof(ZInput), "GetButtonUp")]
+        [HarmonyPatch]
         private static class ZInputSpoof
         {
+            // Stacked [HarmonyPatch] attributes merge into one target, so the three button
+            // methods are named here instead.
+            private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+            {
+                yield return AccessTools.Method(typeof(ZInput), "GetButton");
+                yield return AccessTools.Method(typeof(ZInput), "GetButtonDown");
+                yield return AccessTools.Method(typeof(ZInput), "GetButtonUp");
+            }
+
             /// <summary>
             /// This one prefix covers GetButton, GetButtonDown and GetButtonUp. Returning false
             /// skips the game's method, so the caller sees false.

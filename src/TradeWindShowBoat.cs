@@ -20,9 +20,9 @@ namespace TradeWind
 
         private void HoldOutside(int phase)
         {
-            // Arrived and Loading wait at the origin dock. Parked, Moored and Unloading wait at
-            // the destination dock.
-            ZDOID uid = phase == (int)TradeWindPhase.Arrived || phase == (int)TradeWindPhase.Loading ? m_ship.GetZDOID(TradeWindShip.KeyOriginDock) : m_ship.GetZDOID(TradeWindShip.KeyDestDock);
+            // Departing, ArrivingOrigin and UnloadingOrigin wait at the origin dock. ArrivingDest,
+            // UnloadingDest and LoadingDest wait at the destination dock.
+            ZDOID uid = phase == (int)TradeWindPhase.Departing || phase == (int)TradeWindPhase.ArrivingOrigin || phase == (int)TradeWindPhase.UnloadingOrigin ? m_ship.GetZDOID(TradeWindShip.KeyOriginDock) : m_ship.GetZDOID(TradeWindShip.KeyDestDock);
             TradeWindDock target = null;
             for (int i = 0; i < TradeWindDock.All.Count; i++)
             {
@@ -175,12 +175,12 @@ namespace TradeWind
                 return;
             }
             int phase = m_ship.GetInt(TradeWindShip.KeyPhase, 0);
-            if (phase == (int)TradeWindPhase.Parked || phase == (int)TradeWindPhase.Moored || phase == (int)TradeWindPhase.Arrived || phase == (int)TradeWindPhase.Unloading || phase == (int)TradeWindPhase.Loading)
+            if (phase == (int)TradeWindPhase.Departing || phase == (int)TradeWindPhase.ArrivingDest || phase == (int)TradeWindPhase.UnloadingDest || phase == (int)TradeWindPhase.LoadingDest || phase == (int)TradeWindPhase.ArrivingOrigin || phase == (int)TradeWindPhase.UnloadingOrigin)
             {
                 HoldOutside(phase);
                 return;
             }
-            bool sailing = phase == (int)TradeWindPhase.Sailing;
+            bool sailing = phase == (int)TradeWindPhase.Outbound;
             bool returning = phase == (int)TradeWindPhase.Returning;
             if (!sailing && !returning)
             {

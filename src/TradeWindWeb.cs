@@ -196,6 +196,8 @@ internal static class TradeWindWeb
 
     private static object BuildState()
     {
+        // Loaded chests join the registry first, so any chest built shows in the container list.
+        TradeWindRegistry.ScanContainers();
         // The registry is reloaded on every call, and the page polls this every 4 seconds.
         TradeWindRegistryFile reg = TradeWindRegistry.Load();
 
