@@ -121,6 +121,12 @@ namespace Game
                     KeyCode[] keys = words[1].Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray();
                     Console.WriteLine("Holding " + string.Join("+", keys) + " for one frame.");
                     Input.Held.UnionWith(keys);
+                    // The held frame lasts a fixed step at least, so a held move key moves the player.
+                    double wait = m_lastFrame + Time.fixedDeltaTime - m_clock.Elapsed.TotalSeconds;
+                    if (wait > 0.0)
+                    {
+                        Thread.Sleep(TimeSpan.FromSeconds(wait));
+                    }
                     Tick();
                     Input.Held.ExceptWith(keys);
                     break;

@@ -71,9 +71,25 @@ namespace TradeWind.Tests
             return port;
         }
 
-        /// <summary>A fresh stretch of open sea, 3 km from any other test's, with the player there.</summary>
+        /// <summary>
+        /// A fresh stretch of open sea, 3 km from any other test's, with the player there. The
+        /// saved routes and harbors of earlier tests, and the player's items, are cleared, as in a
+        /// new save, so the board and the dock sheet list only this test's.
+        /// </summary>
         public Vector3 Area()
         {
+            On(() =>
+            {
+                TradeWindManager.Routes.Clear();
+                TradeWindStore.SaveAll(TradeWindManager.Routes);
+                TradeWindRegistry.Save(new TradeWindRegistryFile());
+                TradeWindGui.Close();
+                Inventory inventory = Player.m_localPlayer.GetInventory();
+                foreach (ItemDrop.ItemData item in inventory.GetAllItems().ToList())
+                {
+                    inventory.RemoveItem(item);
+                }
+            });
             Vector3 at = new Vector3(3000f * Interlocked.Increment(ref s_area), 0f, 0f);
             Run("goto " + at.x + " " + at.z);
             return at;
