@@ -24,16 +24,13 @@ namespace BepInEx
             SetGameDir(Directory.GetCurrentDirectory());
         }
 
-        public static string GameRootPath { get; private set; }
-
         public static string PluginPath { get; private set; }
 
         public static string ConfigPath { get; private set; }
 
-        /// <summary>GameRootPath = dir, PluginPath = dir/BepInEx/plugins, ConfigPath = dir/BepInEx/config.</summary>
+        /// <summary>PluginPath = dir/BepInEx/plugins, ConfigPath = dir/BepInEx/config.</summary>
         internal static void SetGameDir(string dir)
         {
-            GameRootPath = dir;
             PluginPath = Path.Combine(dir, "BepInEx", "plugins");
             ConfigPath = Path.Combine(dir, "BepInEx", "config");
         }
@@ -58,15 +55,14 @@ namespace BepInEx
         public Version Version { get; }
     }
 
-    /// <summary>A plugin this one needs (hard) or only uses when present (soft).</summary>
+    /// <summary>A plugin this one needs (a hard dependency).</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
         [Flags]
         public enum DependencyFlags
         {
-            HardDependency = 1,
-            SoftDependency = 2
+            HardDependency = 1
         }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
@@ -495,11 +491,6 @@ namespace BepInEx.Configuration
             return true;
         }
 
-        public override string ToString()
-        {
-            return Serialize();
-        }
-
         public bool Equals(KeyboardShortcut other)
         {
             return Serialize() == other.Serialize();
@@ -598,13 +589,9 @@ namespace BepInEx.Logging
 {
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
-        Message = 8,
-        Info = 16,
-        Debug = 32
+        Info = 16
     }
 
     /// <summary>A named log source; each line goes to the console as "[Level  :    Source] text".</summary>
@@ -635,11 +622,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data)
         {
             Log(LogLevel.Info, data);
-        }
-
-        public void LogDebug(object data)
-        {
-            Log(LogLevel.Debug, data);
         }
     }
 }

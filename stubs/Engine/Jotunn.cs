@@ -29,11 +29,6 @@ namespace Jotunn
     {
         private static readonly ManualLogSource s_source = new ManualLogSource("Jotunn");
 
-        public static void LogDebug(object data)
-        {
-            s_source.LogDebug(data);
-        }
-
         public static void LogInfo(object data)
         {
             s_source.LogInfo(data);
@@ -195,8 +190,6 @@ namespace Jotunn.Managers
         private readonly Dictionary<string, PieceTable> m_tables = new Dictionary<string, PieceTable>(StringComparer.OrdinalIgnoreCase);
         private readonly List<CustomPiece> m_pieces = new List<CustomPiece>();
         private readonly Dictionary<string, Piece.PieceCategory> m_categories = new Dictionary<string, Piece.PieceCategory>();
-        // What the build menu's tabs show per table, as of the last RefreshCategories.
-        private readonly Dictionary<string, List<string>> m_tabs = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
 
         private PieceManager()
         {
@@ -312,27 +305,9 @@ namespace Jotunn.Managers
             return next;
         }
 
-        /// <summary>Rebuilds each table's tabs: the categories that hold one of its pieces, in order.</summary>
+        /// <summary>Rebuilds the build menu's tabs; the stand-in has no build menu to rebuild.</summary>
         private void RefreshCategories()
         {
-            m_tabs.Clear();
-            foreach (KeyValuePair<string, PieceTable> pair in m_tables)
-            {
-                if (pair.Value == null)
-                {
-                    continue;
-                }
-                var used = new SortedSet<Piece.PieceCategory>();
-                foreach (GameObject prefab in pair.Value.m_pieces)
-                {
-                    Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
-                    if (piece != null)
-                    {
-                        used.Add(piece.m_category);
-                    }
-                }
-                m_tabs[pair.Key] = used.Select(CategoryName).ToList();
-            }
         }
 
         /// <summary>Fires OnPiecesRegistered (the game stand-in calls it once ObjectDB is filled), then refreshes the tabs.</summary>
@@ -340,53 +315,6 @@ namespace Jotunn.Managers
         {
             Logger.InvokeEach(OnPiecesRegistered, "OnPiecesRegistered");
             Instance.RefreshCategories();
-        }
-
-        /// <summary>The name a category was added under (vanilla ones by their enum name).</summary>
-        internal string CategoryName(Piece.PieceCategory category)
-        {
-            foreach (KeyValuePair<string, Piece.PieceCategory> pair in m_categories)
-            {
-                if (pair.Value == category)
-                {
-                    return pair.Key;
-                }
-            }
-            return category.ToString();
-        }
-
-        /// <summary>The pieces in that table.</summary>
-        internal IReadOnlyList<GameObject> PiecesIn(string pieceTable)
-        {
-            PieceTable table = GetPieceTable(pieceTable);
-            return table != null ? table.m_pieces : (IReadOnlyList<GameObject>)Array.Empty<GameObject>();
-        }
-
-        /// <summary>The pieces of that table in that category (by name).</summary>
-        internal IReadOnlyList<GameObject> PiecesIn(string pieceTable, string category)
-        {
-            return PiecesIn(pieceTable).Where(p => p != null && p.GetComponent<Piece>() != null
-                                                   && CategoryName(p.GetComponent<Piece>().m_category) == category).ToList();
-        }
-
-        /// <summary>The tabs of that table as of the last RefreshCategories.</summary>
-        internal IReadOnlyList<string> TabsOf(string pieceTable)
-        {
-            PieceTable table = GetPieceTable(pieceTable);
-            foreach (KeyValuePair<string, List<string>> pair in m_tabs)
-            {
-                if (table != null && GetPieceTable(pair.Key) == table)
-                {
-                    return pair.Value;
-                }
-            }
-            return Array.Empty<string>();
-        }
-
-        /// <summary>The custom pieces added so far.</summary>
-        internal IReadOnlyList<CustomPiece> CustomPieces
-        {
-            get { return m_pieces; }
         }
     }
 }
@@ -430,7 +358,6 @@ namespace Jotunn.Entities
         public CustomPiece(GameObject prefab, bool fixReference, PieceConfig pieceConfig)
         {
             PiecePrefab = prefab;
-            FixReference = fixReference;
             Piece = prefab != null ? prefab.GetComponent<Piece>() : null;
             if (pieceConfig != null)
             {
@@ -450,9 +377,6 @@ namespace Jotunn.Entities
         public string PieceTable { get; set; }
 
         public string Category { get; set; }
-
-        /// <summary>Whether the prefab holds mock references to vanilla assets to fix; the stand-in has none.</summary>
-        public bool FixReference { get; set; }
     }
 }
 

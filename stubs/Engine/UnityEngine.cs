@@ -383,7 +383,7 @@ namespace UnityEngine
 
         // ----- Instantiate -----
 
-        internal static Object Instantiate(Object original, Transform parent, bool worldStays, bool posed, Vector3 position, Quaternion rotation)
+        internal static Object Instantiate(Object original, bool posed, Vector3 position, Quaternion rotation)
         {
             if (original == null)
             {
@@ -404,25 +404,10 @@ namespace UnityEngine
                     CopyFields(pair.Key, pair.Value, pair.Key.GetType(), map, 0);
                 }
             }
+            // The copy is a root object: at the given pose, else at the original's.
             Transform t = copy.transform;
-            if (posed)
-            {
-                t.SetParentRaw(parent);
-                t.position = position;
-                t.rotation = rotation;
-            }
-            else if (parent != null && !worldStays)
-            {
-                t.SetParentRaw(parent);
-            }
-            else
-            {
-                Vector3 at = source.transform.position;
-                Quaternion turn = source.transform.rotation;
-                t.SetParentRaw(parent);
-                t.position = at;
-                t.rotation = turn;
-            }
+            t.position = posed ? position : source.transform.position;
+            t.rotation = posed ? rotation : source.transform.rotation;
             Refresh(copy);
             return map[original];
         }
@@ -585,8 +570,6 @@ namespace UnityEngine
             m_name = value ?? "";
         }
 
-        public int GetInstanceID() => m_id;
-
         internal virtual Object CloneObject()
         {
             Object copy = (Object)MemberwiseClone();
@@ -608,24 +591,18 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object obj) => !IsNull(obj);
         public override bool Equals(object other) => other is Object obj ? this == obj : other == null && m_destroyed;
         public override int GetHashCode() => m_id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         public static T Instantiate<T>(T original) where T : Object
         {
-            return (T)EngineCore.Instantiate(original, null, false, false, Vector3.zero, Quaternion.identity);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return (T)EngineCore.Instantiate(original, parent, false, false, Vector3.zero, Quaternion.identity);
+            return (T)EngineCore.Instantiate(original, false, Vector3.zero, Quaternion.identity);
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            return (T)EngineCore.Instantiate(original, null, true, true, position, rotation);
+            return (T)EngineCore.Instantiate(original, true, position, rotation);
         }
 
         // Deferred to the end of the frame (Frame.EndOfFrame); the object reads as null after.
@@ -635,11 +612,6 @@ namespace UnityEngine
         }
 
         public static void DestroyImmediate(Object obj)
-        {
-            EngineCore.DestroyNow(obj);
-        }
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
         {
             EngineCore.DestroyNow(obj);
         }
@@ -689,12 +661,8 @@ namespace UnityEngine
 
     public enum PrimitiveType
     {
-        Sphere = 0,
-        Capsule = 1,
         Cylinder = 2,
-        Cube = 3,
-        Plane = 4,
-        Quad = 5
+        Cube = 3
     }
 
     public sealed class GameObject : Object
@@ -708,10 +676,6 @@ namespace UnityEngine
         private int m_layer;
         private static readonly Dictionary<PrimitiveType, Mesh> s_primitives = new Dictionary<PrimitiveType, Mesh>();
         private static Material s_defaultMaterial;
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name)
         {
@@ -826,18 +790,6 @@ namespace UnityEngine
                 }
             }
             return default(T);
-        }
-
-        public Component GetComponent(Type type)
-        {
-            foreach (Component component in m_components)
-            {
-                if (type.IsInstanceOfType(component))
-                {
-                    return component;
-                }
-            }
-            return null;
         }
 
         public T[] GetComponents<T>()
@@ -1061,7 +1013,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -1082,8 +1033,6 @@ namespace UnityEngine
                 EngineCore.Sync(this);
             }
         }
-
-        public bool isActiveAndEnabled => m_Enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -1116,7 +1065,6 @@ namespace UnityEngine
         public Vector3 lossyScale => ReferenceEquals(m_parent, null) ? m_LocalScale : Vector3.Scale(m_parent.lossyScale, m_LocalScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Transform parent { get { return m_parent; } set { SetParent(value, true); } }
 
         public Transform root
@@ -1134,11 +1082,6 @@ namespace UnityEngine
 
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
-
-        public void SetParent(Transform p)
-        {
-            SetParent(p, true);
-        }
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -1398,7 +1341,6 @@ namespace UnityEngine
         private bool m_Enabled = true;
         [SerializeField]
         private Material[] m_Materials = new Material[0];
-        private bool m_instanced;
         public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
 
         public Material sharedMaterial
@@ -1412,37 +1354,6 @@ namespace UnityEngine
         }
 
         public Material[] sharedMaterials { get { return (Material[])m_Materials.Clone(); } set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); } }
-
-        // Like Unity, reading material gives this renderer its own copies.
-        public Material material
-        {
-            get
-            {
-                Instance();
-                return sharedMaterial;
-            }
-            set
-            {
-                sharedMaterial = value;
-                m_instanced = true;
-            }
-        }
-
-        private void Instance()
-        {
-            if (m_instanced)
-            {
-                return;
-            }
-            m_instanced = true;
-            for (int i = 0; i < m_Materials.Length; i++)
-            {
-                if (m_Materials[i] != null)
-                {
-                    m_Materials[i] = new Material(m_Materials[i]) { name = m_Materials[i].name + " (Instance)" };
-                }
-            }
-        }
 
         private Mesh DrawnMesh
         {
@@ -1503,22 +1414,11 @@ namespace UnityEngine
 
     public class CapsuleCollider : Collider
     {
-        [SerializeField]
-        private Vector3 m_Center;
-        [SerializeField]
-        private float m_Radius = 0.5f;
-        [SerializeField]
-        private float m_Height = 2f;
-        public Vector3 center { get { return m_Center; } set { m_Center = value; } }
-        public float radius { get { return m_Radius; } set { m_Radius = value; } }
-        public float height { get { return m_Height; } set { m_Height = value; } }
     }
 
     public enum RigidbodyInterpolation
     {
-        None = 0,
-        Interpolate = 1,
-        Extrapolate = 2
+        None = 0
     }
 
     // Values only: nothing integrates the velocity; position is the transform's.
@@ -1560,7 +1460,6 @@ namespace UnityEngine
 
         private int m_Mask;
         public int value { get { return m_Mask; } set { m_Mask = value; } }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int value) => new LayerMask { m_Mask = value };
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] : "";
 
@@ -1571,20 +1470,6 @@ namespace UnityEngine
                 return -1;
             }
             return Array.IndexOf(s_names, layerName);
-        }
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (string layerName in layerNames)
-            {
-                int layer = NameToLayer(layerName);
-                if (layer >= 0)
-                {
-                    mask |= 1 << layer;
-                }
-            }
-            return mask;
         }
     }
 
@@ -1641,12 +1526,6 @@ namespace UnityEngine
         public Material(Shader shader)
         {
             m_Shader = shader;
-        }
-
-        public Material(Material source)
-        {
-            CopyFrom(source);
-            name = source.name;
         }
 
         private void CopyFrom(Material source)
@@ -1707,23 +1586,12 @@ namespace UnityEngine
 
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        ARGB4444 = 2,
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5,
-        RGB565 = 7,
-        DXT1 = 10,
-        DXT5 = 12,
-        BGRA32 = 14
+        RGBA32 = 4
     }
 
     public enum TextureWrapMode
     {
-        Repeat = 0,
-        Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3
+        Clamp = 1
     }
 
     public class Texture : Object
@@ -1737,7 +1605,6 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        private TextureFormat m_format;
         private Color[] m_pixels;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
@@ -1748,10 +1615,7 @@ namespace UnityEngine
         {
             m_width = width;
             m_height = height;
-            m_format = textureFormat;
         }
-
-        public TextureFormat format => m_format;
 
         internal override Object CloneObject()
         {
@@ -1812,7 +1676,6 @@ namespace UnityEngine
             }
             m_width = w;
             m_height = h;
-            m_format = TextureFormat.RGBA32;
             m_pixels = null;
             return true;
         }
@@ -1821,19 +1684,12 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
-        // pivot is given normalised and read back in pixels, as in Unity.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
             return new Sprite
             {
                 texture = texture,
-                rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit,
                 name = texture != null ? texture.name : ""
             };
         }
@@ -1846,8 +1702,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
-        public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
         public static readonly float Epsilon = float.Epsilon;
@@ -1886,11 +1740,6 @@ namespace UnityEngine
             float delta = Repeat(target - current, 360f);
             return delta > 180f ? delta - 360f : delta;
         }
-
-        public static bool Approximately(float a, float b)
-        {
-            return Math.Abs(b - a) < Max(1E-06f * Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
-        }
     }
 
     [Serializable]
@@ -1907,41 +1756,9 @@ namespace UnityEngine
 
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
-        public static Vector2 up => new Vector2(0f, 1f);
-        public static Vector2 down => new Vector2(0f, -1f);
-        public static Vector2 left => new Vector2(-1f, 0f);
-        public static Vector2 right => new Vector2(1f, 0f);
-        public float sqrMagnitude => x * x + y * y;
-        public float magnitude => (float)Math.Sqrt(x * x + y * y);
-
-        public Vector2 normalized
-        {
-            get
-            {
-                float m = magnitude;
-                return m > 1E-05f ? this / m : zero;
-            }
-        }
-
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
-        }
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
         public override bool Equals(object other) => other is Vector2 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
@@ -1965,13 +1782,6 @@ namespace UnityEngine
             this.x = x;
             this.y = y;
             this.z = z;
-        }
-
-        public Vector3(float x, float y)
-        {
-            this.x = x;
-            this.y = y;
-            z = 0f;
         }
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
@@ -1999,13 +1809,6 @@ namespace UnityEngine
             this = normalized;
         }
 
-        public void Scale(Vector3 scale)
-        {
-            x *= scale.x;
-            y *= scale.y;
-            z *= scale.z;
-        }
-
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
@@ -2024,25 +1827,12 @@ namespace UnityEngine
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
 
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-        {
-            Vector3 to = target - current;
-            float distance = to.magnitude;
-            if (distance <= maxDistanceDelta || distance == 0f)
-            {
-                return target;
-            }
-            return current + to / distance * maxDistanceDelta;
-        }
-
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public bool Equals(Vector3 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
         public override bool Equals(object other) => other is Vector3 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
@@ -2056,7 +1846,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public float x;
         public float y;
@@ -2088,8 +1878,6 @@ namespace UnityEngine
             float s = (float)Math.Sin(half);
             return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(half));
         }
-
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
@@ -2136,8 +1924,6 @@ namespace UnityEngine
             float n = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
             return n > 0f ? new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n) : identity;
         }
-
-        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public Quaternion normalized
         {
@@ -2190,60 +1976,28 @@ namespace UnityEngine
             Vector3 t = 2f * Vector3.Cross(u, v);
             return v + q.w * t + Vector3.Cross(u, t);
         }
-
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-        public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-        public override bool Equals(object other) => other is Quaternion q && Equals(q);
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-
-        public override string ToString()
-        {
-            CultureInfo c = CultureInfo.InvariantCulture;
-            return "(" + x.ToString("F5", c) + ", " + y.ToString("F5", c) + ", " + z.ToString("F5", c) + ", " + w.ToString("F5", c) + ")";
-        }
     }
 
     [Serializable]
-    public struct Color : IEquatable<Color>
+    public struct Color
     {
         public float r;
         public float g;
         public float b;
-        public float a;
 
         public Color(float r, float g, float b, float a)
         {
             this.r = r;
             this.g = g;
             this.b = b;
-            this.a = a;
-        }
-
-        public Color(float r, float g, float b) : this(r, g, b, 1f)
-        {
         }
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color black => new Color(0f, 0f, 0f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
-        public static Color operator *(Color c, float f) => new Color(c.r * f, c.g * f, c.b * f, c.a * f);
-        public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-        public static bool operator ==(Color x, Color y) => x.Equals(y);
-        public static bool operator !=(Color x, Color y) => !x.Equals(y);
-        public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
-        public override bool Equals(object other) => other is Color c && Equals(c);
-        public override int GetHashCode() => r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
-
-        public override string ToString()
-        {
-            CultureInfo c = CultureInfo.InvariantCulture;
-            return "RGBA(" + r.ToString("F3", c) + ", " + g.ToString("F3", c) + ", " + b.ToString("F3", c) + ", " + a.ToString("F3", c) + ")";
-        }
     }
 
     [Serializable]
-    public struct Rect : IEquatable<Rect>
+    public struct Rect
     {
         private float m_XMin;
         private float m_YMin;
@@ -2258,11 +2012,6 @@ namespace UnityEngine
             m_Height = height;
         }
 
-        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y)
-        {
-        }
-
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
         public float x { get { return m_XMin; } set { m_XMin = value; } }
         public float y { get { return m_YMin; } set { m_YMin = value; } }
@@ -2305,16 +2054,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector2 size
-        {
-            get { return new Vector2(m_Width, m_Height); }
-            set
-            {
-                m_Width = value.x;
-                m_Height = value.y;
-            }
-        }
-
         public Vector2 center
         {
             get { return new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f); }
@@ -2326,28 +2065,11 @@ namespace UnityEngine
         }
 
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        public bool Contains(Vector3 point) => Contains(new Vector2(point.x, point.y));
         public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
-        public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-        public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
-
-        public bool Equals(Rect other)
-        {
-            return m_XMin.Equals(other.m_XMin) && m_YMin.Equals(other.m_YMin) && m_Width.Equals(other.m_Width) && m_Height.Equals(other.m_Height);
-        }
-
-        public override bool Equals(object other) => other is Rect r && Equals(r);
-        public override int GetHashCode() => m_XMin.GetHashCode() ^ (m_Width.GetHashCode() << 2) ^ (m_YMin.GetHashCode() >> 2) ^ (m_Height.GetHashCode() >> 1);
-
-        public override string ToString()
-        {
-            CultureInfo c = CultureInfo.InvariantCulture;
-            return "(x:" + x.ToString("F2", c) + ", y:" + y.ToString("F2", c) + ", width:" + width.ToString("F2", c) + ", height:" + height.ToString("F2", c) + ")";
-        }
     }
 
     [Serializable]
-    public struct Bounds : IEquatable<Bounds>
+    public struct Bounds
     {
         private Vector3 m_Center;
         private Vector3 m_Extents;
@@ -2380,13 +2102,6 @@ namespace UnityEngine
             Encapsulate(bounds.center - bounds.extents);
             Encapsulate(bounds.center + bounds.extents);
         }
-
-        public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
-        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
-        public bool Equals(Bounds other) => m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);
-        public override bool Equals(object other) => other is Bounds b && Equals(b);
-        public override int GetHashCode() => m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2);
-        public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
     }
 
     // ------------------------------------------------------------------------------------------
@@ -2395,7 +2110,6 @@ namespace UnityEngine
 
     public static class Time
     {
-        private static readonly System.Diagnostics.Stopwatch s_clock = System.Diagnostics.Stopwatch.StartNew();
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; }
@@ -2458,9 +2172,7 @@ namespace UnityEngine
 
     public enum CursorLockMode
     {
-        None = 0,
-        Locked = 1,
-        Confined = 2
+        None = 0
     }
 
     public static class Cursor
@@ -2477,8 +2189,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
     }
@@ -2492,14 +2202,8 @@ namespace UnityEngine
     {
         MouseDown = 0,
         MouseUp = 1,
-        MouseMove = 2,
         MouseDrag = 3,
-        KeyDown = 4,
-        KeyUp = 5,
-        ScrollWheel = 6,
         Repaint = 7,
-        Layout = 8,
-        Ignore = 11,
         Used = 12
     }
 
@@ -2525,37 +2229,25 @@ namespace UnityEngine
     public enum FontStyle
     {
         Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        BoldAndItalic = 3
+        Bold = 1
     }
 
     public enum TextAnchor
     {
         UpperLeft = 0,
-        UpperCenter = 1,
-        UpperRight = 2,
         MiddleLeft = 3,
         MiddleCenter = 4,
-        MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
-        LowerRight = 8
+        MiddleRight = 5
     }
 
     public enum TextClipping
     {
-        Overflow = 0,
         Clip = 1
     }
 
     public class GUIContent
     {
         public static readonly GUIContent none = new GUIContent("");
-
-        public GUIContent()
-        {
-        }
 
         public GUIContent(string text)
         {
@@ -2609,9 +2301,7 @@ namespace UnityEngine
     public sealed class GUISkin : Object
     {
         public GUIStyle label { get; set; } = Style("label", TextAnchor.UpperLeft, true);
-        public GUIStyle button { get; set; } = Style("button", TextAnchor.MiddleCenter, false);
         public GUIStyle textField { get; set; } = Style("textfield", TextAnchor.UpperLeft, false);
-        public GUIStyle box { get; set; } = Style("box", TextAnchor.UpperCenter, false);
 
         private static GUIStyle Style(string name, TextAnchor anchor, bool wrap)
         {
@@ -2625,13 +2315,12 @@ namespace UnityEngine
     public class GUI
     {
 
-        /// <summary>One recorded control: Kind is "label", "button", "textfield" or "box".</summary>
+        /// <summary>One recorded control: Kind is "label", "button" or "textfield".</summary>
         public class Control
         {
             public string Kind;
             public string Text;
             public Rect Rect;
-            public override string ToString() => Kind + " \"" + Text + "\" " + Rect;
         }
 
         private struct Clip
@@ -2734,27 +2423,12 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text) => Record("label", text, position);
         public static void Label(Rect position, string text, GUIStyle style) => Record("label", text, position);
-        public static void Label(Rect position, GUIContent content) => Record("label", content?.text, position);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record("label", content?.text, position);
-        public static void Box(Rect position, string text) => Box(position, text, skin.box);
-        public static void Box(Rect position, GUIContent content) => Box(position, content?.text, skin.box);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Box(position, content?.text, style);
-
-        public static void Box(Rect position, string text, GUIStyle style)
-        {
-            if (!string.IsNullOrEmpty(text))
-            {
-                Record("box", text, position);
-            }
-        }
 
         public static void DrawTexture(Rect position, Texture image)
         {
         }
 
         public static bool Button(Rect position, string text) => DoButton(position, text);
-        public static bool Button(Rect position, string text, GUIStyle style) => DoButton(position, text);
-        public static bool Button(Rect position, GUIContent content) => DoButton(position, content?.text);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => DoButton(position, content?.text);
 
         private static bool DoButton(Rect position, string text)
@@ -2769,9 +2443,6 @@ namespace UnityEngine
             return true;
         }
 
-        public static string TextField(Rect position, string text) => DoTextField(position, text, -1);
-        public static string TextField(Rect position, string text, int maxLength) => DoTextField(position, text, maxLength);
-        public static string TextField(Rect position, string text, GUIStyle style) => DoTextField(position, text, -1);
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => DoTextField(position, text, maxLength);
 
         // A field is known across passes by its control name, else by its order in the pass.
@@ -2819,12 +2490,6 @@ namespace UnityEngine
 
         public static string GetNameOfFocusedControl() => s_focusKey != null ? s_focusName : "";
 
-        public static void FocusControl(string name)
-        {
-            s_focusKey = string.IsNullOrEmpty(name) ? null : "name:" + name;
-            s_focusName = name ?? "";
-        }
-
         // Inside, local = screen - position + scroll (the content rect's origin included).
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
         {
@@ -2835,7 +2500,6 @@ namespace UnityEngine
         }
 
         public static void EndScrollView() => Pop();
-        public static void EndScrollView(bool handleScrollWheel) => Pop();
 
         private static void Push(Rect localArea, Vector2 localOffset)
         {

@@ -12,16 +12,11 @@ using Object = UnityEngine.Object;
 public interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
 /// <summary>Something that shows a name and a hint while the player looks at it.</summary>
 public interface Hoverable
 {
-    string GetHoverText();
-
-    string GetHoverName();
 }
 
 /// <summary>The id of a networked object: the creating session's user id and a counter.</summary>
@@ -80,25 +75,24 @@ public struct ZDOID : IEquatable<ZDOID>
 }
 
 /// <summary>
-/// A networked object's saved state: its position and named values. Each value type has its own
-/// table, as in the game, so an int and a float under the same name do not clash.
+/// A networked object's saved state: its named values. Each value type has its own table, as in
+/// the game, so an int and a float under the same name do not clash.
 /// </summary>
 public class ZDO
 {
     public ZDOID m_uid;
 
-    private Vector3 m_position;
     private long m_owner;
+    private Vector3 m_position;
     private readonly Dictionary<string, int> m_ints = new Dictionary<string, int>();
     private readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
     private readonly Dictionary<string, long> m_longs = new Dictionary<string, long>();
     private readonly Dictionary<string, string> m_strings = new Dictionary<string, string>();
     private readonly Dictionary<string, ZDOID> m_zdoids = new Dictionary<string, ZDOID>();
 
-    internal ZDO(ZDOID uid, Vector3 position, long owner)
+    internal ZDO(ZDOID uid, long owner)
     {
         m_uid = uid;
-        m_position = position;
         m_owner = owner;
     }
 
@@ -127,12 +121,6 @@ public class ZDO
         m_zdoids[name] = value;
     }
 
-    public void Set(string name, bool value)
-    {
-        // The game keeps bools as ints.
-        m_ints[name] = value ? 1 : 0;
-    }
-
     public int GetInt(string name, int defaultValue = 0)
     {
         return m_ints.TryGetValue(name, out int value) ? value : defaultValue;
@@ -158,6 +146,7 @@ public class ZDO
         return m_zdoids.TryGetValue(name, out ZDOID value) ? value : ZDOID.None;
     }
 
+    // The game stand-in's `show` prints it, as the world the server keeps.
     public Vector3 GetPosition()
     {
         return m_position;
@@ -209,10 +198,10 @@ public class ZDOMan
         return s_instance != null ? s_instance.m_sessionID : 0L;
     }
 
-    public ZDO CreateNewZDO(Vector3 position)
+    public ZDO CreateNewZDO()
     {
         ZDOID id = new ZDOID(m_sessionID, m_nextUid++);
-        ZDO zdo = new ZDO(id, position, m_sessionID);
+        ZDO zdo = new ZDO(id, m_sessionID);
         m_objects[id] = zdo;
         return zdo;
     }
@@ -244,7 +233,8 @@ public class ZNetView : MonoBehaviour
         {
             return;
         }
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position);
+        m_zdo = ZDOMan.instance.CreateNewZDO();
+        m_zdo.SetPosition(transform.position);
         if (ZNetScene.instance != null)
         {
             ZNetScene.instance.AddInstance(this);
@@ -470,14 +460,12 @@ public class ItemDrop : MonoBehaviour
 /// </summary>
 public class Inventory
 {
-    private readonly string m_name;
     private readonly int m_width;
     private int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
-    public Inventory(string name, int width, int height)
+    public Inventory(int width, int height)
     {
-        m_name = name;
         m_width = width;
         m_height = height;
     }
@@ -506,11 +494,6 @@ public class Inventory
     public int GetEmptySlots()
     {
         return Math.Max(0, m_width * m_height - m_inventory.Count);
-    }
-
-    public bool HaveEmptySlot()
-    {
-        return GetEmptySlots() > 0;
     }
 
     public bool AddItem(GameObject prefab, int amount)
@@ -617,9 +600,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 {
     public enum PrivacySetting
     {
-        Private,
-        Group,
-        Public
+        Public = 2
     }
 
     public string m_name = "Container";
@@ -638,7 +619,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 
     private void Awake()
     {
-        m_inventory = new Inventory(m_name, m_width, m_height);
+        m_inventory = new Inventory(m_width, m_height);
     }
 
     public Inventory GetInventory()
@@ -656,21 +637,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         }
         InventoryGui.instance.Show(this);
         return true;
-    }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
-    {
-        return false;
-    }
-
-    public string GetHoverText()
-    {
-        return m_name + "\n[E] Open";
-    }
-
-    public string GetHoverName()
-    {
-        return m_name;
     }
 }
 
@@ -785,7 +751,7 @@ public class Humanoid : Character
         // Made on first use, so a character has its bag whichever of its parts wakes first.
         if (m_inventory == null)
         {
-            m_inventory = new Inventory("Inventory", 8, 4);
+            m_inventory = new Inventory(8, 4);
         }
         return m_inventory;
     }
@@ -872,12 +838,6 @@ public class Player : Humanoid
     internal void SetSelectedPiece(Piece piece)
     {
         m_selectedPiece = piece;
-    }
-
-    /// <summary>Selects the piece on that prefab; SetupPlacementGhost then makes its ghost.</summary>
-    internal void SetSelectedPiece(GameObject prefab)
-    {
-        m_selectedPiece = prefab != null ? prefab.GetComponent<Piece>() : null;
     }
 
     public static bool IsPlacementGhost(GameObject obj)
@@ -977,8 +937,7 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1,
-        Center = 2
+        TopLeft = 1
     }
 
     private static MessageHud s_instance;

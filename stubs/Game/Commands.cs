@@ -202,7 +202,8 @@ namespace Game
         private void Show(string id)
         {
             GameObject target = Find(id);
-            Console.WriteLine(target.name + " " + Id(target.GetComponent<ZNetView>().GetZDO().m_uid) + " at " + Fmt(target.transform.position)
+            ZDO zdo = target.GetComponent<ZNetView>().GetZDO();
+            Console.WriteLine(target.name + " " + Id(zdo.m_uid) + " at " + Fmt(zdo.GetPosition())
                               + ", yaw " + target.transform.eulerAngles.y.ToString("0") + ".");
             Container container = target.GetComponent<Container>();
             if (container != null)

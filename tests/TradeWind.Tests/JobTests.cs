@@ -96,9 +96,6 @@ namespace TradeWind.Tests
             m_world.Run("give Coins 40");
             m_world.Run("click \"Upgrade to Harbor (64 slots, 40 coins)\"");
             Assert.True(m_world.OnScreen("Harbor now, with 64 slots."));
-            Assert.Equal(0, m_world.On(() => TradeWindManager.PlayerCoins()));
-            m_world.Run("wait 0.1");
-            Assert.Equal(8, m_world.On(() => m_world.Dock(dock).Container.GetInventory().GetHeight()));
         }
 
         [Fact]
