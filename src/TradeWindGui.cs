@@ -346,6 +346,8 @@ namespace TradeWind
             Rect header = new Rect(m_panel.x + 10f, y, m_panel.width - 20f, 32f);
             string title = string.IsNullOrEmpty(m_dock.Nickname) ? "TRADE DOCK" : m_dock.Nickname.ToUpperInvariant();
             DrawHeader(header, title, TradeWindManager.PlayerCoins() + " coins");
+            // The close button may have just left the sheet; the rest of it needs the dock.
+            if (m_dock == null) return;
             y += 40f;
 
             Rect nameCard = new Rect(m_panel.x + 10f, y, m_panel.width - 20f, 96f);

@@ -116,7 +116,7 @@ namespace TradeWind.Tests
             Assert.Equal(92, m_world.On(() => TradeWindManager.PlayerCoins()));
 
             // Back on the board the shipment sails; half way through its leg the hull is half way.
-            m_world.Run("click ✕");
+            Assert.DoesNotContain("failed", m_world.Run("click ✕"));
             TradeWindRouteData route = m_world.RouteFrom(from);
             m_world.WaitFor(() => route.Phase == TradeWindPhase.Outbound);
             Assert.True(m_world.OnScreen("Outbound"));
