@@ -364,6 +364,7 @@ namespace TradeWind
                   ColMuted, true);
             y += 104f;
             y = DrawStorage(y);
+            if (m_dock == null) return;
 
             Rect offerRect = new Rect(m_panel.x + 10f, y, m_panel.width - 20f, m_panel.yMax - y - 10f);
             // Offers come from the cached list. m_stacks and the offers can be up to 1.5 s old.
@@ -429,6 +430,8 @@ namespace TradeWind
                   12, false, TextAnchor.MiddleLeft, ColWhite, false);
             if (Button(new Rect(r.xMax - 100f, r.y + 28f, 88f, 24f), "Open", ColGold))
                 OpenDockChest();
+            // Open closes the sheet to show the chest; the rest of it needs the dock.
+            if (m_dock == null) return y + h + 8f;
             Label(new Rect(r.x + 10f, r.y + 54f, r.width - 20f, 16f),
                   "Incoming  " + held + " / " + m_dock.SlotCount + (boat != null ? "   ·   " + boat : ""),
                   12, false, TextAnchor.MiddleLeft, boat != null ? ColRed : ColCyan, false);

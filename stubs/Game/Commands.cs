@@ -119,16 +119,20 @@ namespace Game
                 case "key":
                 {
                     KeyCode[] keys = words[1].Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray();
-                    Console.WriteLine("Holding " + string.Join("+", keys) + " for one frame.");
+                    Console.WriteLine("Pressing " + string.Join("+", keys) + ".");
                     Input.Held.UnionWith(keys);
-                    // The held frame lasts a fixed step at least, so a held move key moves the player.
-                    double wait = m_lastFrame + Time.fixedDeltaTime - m_clock.Elapsed.TotalSeconds;
+                    // The held frame lasts a tenth of a second, a quick tap: five fixed steps, so a
+                    // move key moves the player a step that the printed position shows.
+                    double wait = m_lastFrame + 5.0 * Time.fixedDeltaTime - m_clock.Elapsed.TotalSeconds;
                     if (wait > 0.0)
                     {
                         Thread.Sleep(TimeSpan.FromSeconds(wait));
                     }
                     Tick();
                     Input.Held.ExceptWith(keys);
+                    // A frame with the keys let go makes each line one whole press, as a player's is.
+                    Tick();
+                    Console.WriteLine("Player at " + Fmt(m_player.transform.position) + ".");
                     break;
                 }
                 case "screen":

@@ -31,14 +31,15 @@ namespace TradeWind.Tests
             m_world.Run("use " + dock);
             Assert.True(m_world.On(() => MyMods.HallClient.IsHosting("tradewind") && !TradeWindGui.Visible));
             Assert.True(m_world.OnScreen("TRADE DOCK"));
-            m_world.On(() => TradeWindGui.Close());
+            Assert.DoesNotContain("failed", m_world.Run("click Open"));
+            Assert.Equal(m_world.Dock(dock).Container, OpenContainer());
 
             m_world.HubBoard(false);
             try
             {
                 m_world.Run("use " + dock);
                 Assert.True(m_world.On(() => TradeWindGui.Visible));
-                m_world.Run("click Open");
+                Assert.DoesNotContain("Exception", m_world.Run("click Open"));
                 Assert.False(m_world.On(() => TradeWindGui.Visible));
                 Assert.Equal(m_world.Dock(dock).Container, OpenContainer());
 
