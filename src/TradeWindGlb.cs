@@ -112,6 +112,7 @@ namespace TradeWind
                 if (gltf == null)
                 {
                     Logger.LogWarning($"Trade Wind: failed to parse GLTF JSON.");
+                    UnityEngine.Object.Destroy(root);
                     return null;
                 }
 
@@ -407,6 +408,7 @@ namespace TradeWind
             catch (Exception ex)
             {
                 Logger.LogError($"Trade Wind: error parsing GLTF: {ex}");
+                UnityEngine.Object.Destroy(root);
                 return null;
             }
         }

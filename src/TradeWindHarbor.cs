@@ -30,6 +30,9 @@ namespace TradeWind
         public List<TradeWindHarborInfo> Depots = new List<TradeWindHarborInfo>();
         public List<TradeWindHarborInfo> Containers = new List<TradeWindHarborInfo>();
         public List<TradeWindHarborInfo> Ships = new List<TradeWindHarborInfo>();
+        // Set by Load for a file that is there but can't be read, so Save leaves that file as it
+        // is. Internal, so it is not written to the file.
+        internal bool Unreadable;
     }
 
     public static class TradeWindRegistry
@@ -47,7 +50,8 @@ namespace TradeWind
 
         /// <summary>
         /// A missing, unreadable or malformed file, or one holding JSON null, all give an empty
-        /// registry. Nothing is logged here.
+        /// registry. An unreadable or malformed one is marked, so Save does not write the empty
+        /// registry over the entries it still holds. Nothing is logged here.
         /// </summary>
         public static TradeWindRegistryFile Load()
         {
@@ -63,16 +67,23 @@ namespace TradeWind
             }
             catch (Exception)
             {
-                return new TradeWindRegistryFile();
+                TradeWindRegistryFile unreadable = new TradeWindRegistryFile();
+                unreadable.Unreadable = true;
+                return unreadable;
             }
         }
 
         /// <summary>
         /// A write failure is only logged, so the file on disk can lag behind what callers believe
-        /// was saved.
+        /// was saved. A registry that Load could not read is not written; that is logged too.
         /// </summary>
         public static void Save(TradeWindRegistryFile file)
         {
+            if (file.Unreadable)
+            {
+                TradeWindPlugin.Debug("harbor registry could not be read, so it was not saved over");
+                return;
+            }
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(m_path));

@@ -266,9 +266,8 @@ namespace TradeWind
                 // The game's distance is saved every call, and Postfix restores it, so the raised
                 // reach never outlasts UpdateContainer.
                 __state = __instance.m_autoCloseDistance;
-                // Unlike DockContainerPatch, this looks only at the container itself, not its
-                // parents.
-                if (___m_currentContainer != null && ___m_currentContainer.GetComponent<TradeWindDock>() != null)
+                // As in DockContainerPatch, the dock may sit on the container or on any parent of it.
+                if (___m_currentContainer != null && ___m_currentContainer.GetComponentInParent<TradeWindDock>() != null)
                 {
                     __instance.m_autoCloseDistance = DockReach;
                 }

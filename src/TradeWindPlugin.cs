@@ -600,7 +600,7 @@ namespace TradeWind
                 TradeWindGui.Close();
             }
             else if (!MyMods.HallClient.Ready &&
-                     MenuKey.Value.IsPressed() && !Minimap.InTextInput() && !TradeWindGui.Typing)
+                     MenuKey.Value.IsDown() && !Minimap.InTextInput() && !TradeWindGui.Typing)
             {
                 TradeWindGui.Toggle();
             }

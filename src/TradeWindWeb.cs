@@ -184,7 +184,6 @@ internal static class TradeWindWeb
         {
             ctx.Response.StatusCode = 204;
             ctx.Response.ContentLength64 = 0;
-            ctx.Response.Abort();
             ctx.Response.Close();
             return;
         }

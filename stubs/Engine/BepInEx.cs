@@ -412,7 +412,7 @@ namespace BepInEx.Configuration
     }
 
     /// <summary>
-    /// A key with modifier keys, written "T + LeftAlt" (main key first). IsPressed is true in the
+    /// A key with modifier keys, written "T + LeftAlt" (main key first). IsDown is true in the
     /// frame the main key goes down while every modifier is held.
     /// </summary>
     public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
@@ -448,7 +448,7 @@ namespace BepInEx.Configuration
             get { return m_keys != null ? m_keys.Skip(1) : Enumerable.Empty<KeyCode>(); }
         }
 
-        public bool IsPressed()
+        public bool IsDown()
         {
             KeyCode main = MainKey;
             if (main == KeyCode.None || !Input.GetKeyDown(main))

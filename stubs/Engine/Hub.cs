@@ -229,7 +229,7 @@ namespace MyMods
             {
                 Close();
             }
-            else if (m_key.Value.IsPressed())
+            else if (m_key.Value.IsDown())
             {
                 if (m_open != null)
                 {

@@ -17,7 +17,7 @@ namespace Game
         {
             { "goto", "goto X Z" }, { "land", "land X Z R" }, { "build", "build PREFAB X Z [YAW]" },
             { "give", "give ITEM N" }, { "put", "put ID ITEM N" }, { "inv", "inv" }, { "show", "show ID" },
-            { "use", "use ID [CHILD] [shift]" }, { "key", "key KEY[+KEY...]" }, { "screen", "screen" },
+            { "use", "use ID [CHILD] [shift]" }, { "key", "key KEY[+KEY...] [S]" }, { "screen", "screen" },
             { "click", "click TEXT [N]" }, { "type", "type TEXT" }, { "wait", "wait S" }, { "quit", "quit" },
         };
 
@@ -120,16 +120,20 @@ namespace Game
                 {
                     KeyCode[] keys = words[1].Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray();
                     Console.WriteLine("Pressing " + string.Join("+", keys) + ".");
-                    Input.Held.UnionWith(keys);
-                    // The held frame lasts a tenth of a second, a quick tap: five fixed steps, so a
-                    // move key moves the player a step that the printed position shows.
-                    double wait = m_lastFrame + 5.0 * Time.fixedDeltaTime - m_clock.Elapsed.TotalSeconds;
-                    if (wait > 0.0)
+                    // A press lasts a tenth of a second unless S is given: that many seconds of frames
+                    // one fixed step apart, so a tap of a move key moves the player a step that the
+                    // printed position shows, and a longer hold walks further.
+                    int frames = (int)Math.Round((words.Length > 2 ? Num(words, 2) : 0.1f) / Time.fixedDeltaTime);
+                    for (int frame = 0; frame < frames; frame++)
                     {
-                        Thread.Sleep(TimeSpan.FromSeconds(wait));
+                        Input.Held.UnionWith(keys);
+                        double wait = m_lastFrame + Time.fixedDeltaTime - m_clock.Elapsed.TotalSeconds;
+                        if (wait > 0.0)
+                        {
+                            Thread.Sleep(TimeSpan.FromSeconds(wait));
+                        }
+                        Tick();
                     }
-                    Tick();
-                    Input.Held.ExceptWith(keys);
                     // A frame with the keys let go makes each line one whole press, as a player's is.
                     Tick();
                     Console.WriteLine("Player at " + Fmt(m_player.transform.position) + ".");

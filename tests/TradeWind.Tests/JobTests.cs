@@ -235,6 +235,10 @@ namespace TradeWind.Tests
                 m_world.Run("wait 0.3");
                 m_world.Run("key W");
                 Assert.NotEqual(before, m_world.On(() => Player.m_localPlayer.transform.position));
+
+                // The menu key held for many frames opens the board once.
+                m_world.Run("key LeftAlt+T 0.2");
+                Assert.True(m_world.On(() => TradeWindGui.Visible));
             }
             finally
             {

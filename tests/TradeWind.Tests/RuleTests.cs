@@ -50,6 +50,10 @@ namespace TradeWind.Tests
                         File.WriteAllText(harbors, broken);
                         AssertEmpty();
                     }
+                    // A registry file that can't be read is kept, not saved over with an empty one.
+                    File.WriteAllText(harbors, "{ not json");
+                    TradeWindRegistry.RenameShip("1:1", "Ship");
+                    Assert.Equal("{ not json", File.ReadAllText(harbors));
                     List<TradeWindRouteData> list = new List<TradeWindRouteData> { Route("a", "A"), Route("b", "B"), Route("c", "C") };
                     TradeWindRouteData renamed = Route("b", "B2");
                     TradeWindStore.Upsert(list, renamed);
