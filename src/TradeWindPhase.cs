@@ -1,13 +1,4 @@
-#region
-
-using System.Linq;
-using Newtonsoft.Json;
-
-#endregion
-
 namespace TradeWind;
-
-#region
 
 /// <summary>
 /// Member names reach the page through ToString. The page shows an ETA only for Outbound and
@@ -43,4 +34,3 @@ public enum TradeWindPhase
 
     Waiting
 }
-#endregion

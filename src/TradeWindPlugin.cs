@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Threading;
 using BepInEx;
 using BepInEx.Configuration;
-using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;

@@ -1,10 +1,3 @@
-using BepInEx;
-using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace TradeWind

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Jotunn.Extensions;
-using Jotunn.Managers;
 using Newtonsoft.Json;
 using UnityEngine;
 

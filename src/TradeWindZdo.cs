@@ -1,5 +1,3 @@
-using Newtonsoft.Json;
-
 namespace TradeWind
 {
     public static class TradeWindZdo
@@ -34,7 +32,6 @@ namespace TradeWind
             return new ZDOID(user, id);
         }
 
-        [JsonIgnore]
         public static ZDOID None => ZDOID.None;
     }
 }

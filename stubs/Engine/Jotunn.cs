@@ -379,19 +379,3 @@ namespace Jotunn.Entities
         public string Category { get; set; }
     }
 }
-
-namespace Jotunn.Extensions
-{
-    // The namespace exists because TradeWind names it in a using; one type makes it real.
-    internal static class ExtensionsNamespace
-    {
-    }
-}
-
-namespace Jotunn.Utils
-{
-    // The namespace exists because TradeWind names it in a using; one type makes it real.
-    internal static class UtilsNamespace
-    {
-    }
-}
