@@ -99,37 +99,37 @@ namespace TradeWind
         // Search a compass ring of berths at a standoff and take the one with the deepest water,
         // leaning toward the given bearing when there is one.
         public static Vector3 SeaBerth(Vector3 center, Vector3 toward, float extra) {
-            float _sea = TradeWindManager.SeaLevel();
+            float sea = TradeWindManager.SeaLevel();
             // A negative configured offset counts as zero. Missing config entries fall back to an
             // offset of 5 and a depth of 1.5.
-            float _extra = TradeWindPlugin.DockBerthOffset != null ? Mathf.Max(0f, TradeWindPlugin.DockBerthOffset.Value) : 5f;
+            float offset = TradeWindPlugin.DockBerthOffset != null ? Mathf.Max(0f, TradeWindPlugin.DockBerthOffset.Value) : 5f;
             // For example, an offset of 5 and extra of 0 gives a standoff of 11 units from the
             // centre.
-            float _standoff = 6f + _extra + extra;
-            float _need = TradeWindPlugin.MinWaterDepth != null ? TradeWindPlugin.MinWaterDepth.Value : 1.5f;
+            float standoff = 6f + offset + extra;
+            float need = TradeWindPlugin.MinWaterDepth != null ? TradeWindPlugin.MinWaterDepth.Value : 1.5f;
             Vector3 to = toward - center; to.y = 0f;
             // A bearing is used only when the target is more than one unit away horizontally.
-            bool _hasBearing = to.sqrMagnitude > 1f;
-            if (_hasBearing) { to.Normalize(); }
+            bool hasBearing = to.sqrMagnitude > 1f;
+            if (hasBearing) { to.Normalize(); }
 
-            Vector3 _best = center + Vector3.forward * _standoff;
-            float _bestScore = float.NegativeInfinity;
+            Vector3 best = center + Vector3.forward * standoff;
+            float bestScore = float.NegativeInfinity;
             for (int i = 0; i < 16; i++) {
-                Vector3 _dir = Quaternion.Euler(0f, i * 22.5f, 0f) * Vector3.forward;
-                Vector3 _p = center + _dir * _standoff;
-                float _depth = _sea - TradeWindManager.GroundHeight(_p);
+                Vector3 dir = Quaternion.Euler(0f, i * 22.5f, 0f) * Vector3.forward;
+                Vector3 point = center + dir * standoff;
+                float depth = sea - TradeWindManager.GroundHeight(point);
                 // Deep enough points score their depth capped at 6, so a depth of 8 scores the
                 // same as 6. Shallow points score depth minus 100, so a depth of 1 scores -99 and
                 // loses to any point that qualifies, even with the bearing bonus.
-                float _score = _depth >= _need ? Mathf.Min(_depth, 6f) : _depth - 100f;
+                float score = depth >= need ? Mathf.Min(depth, 6f) : depth - 100f;
                 // The bearing adds up to +3 straight toward the target and -3 straight away from
                 // it.
-                if (_hasBearing) { _score += 3f * Vector3.Dot(_dir, to); }
+                if (hasBearing) { score += 3f * Vector3.Dot(dir, to); }
                 // The strict comparison keeps the earlier, lower-angle candidate on a tie.
-                if (_score > _bestScore) { _bestScore = _score; _best = _p; }
+                if (score > bestScore) { bestScore = score; best = point; }
             }
-            _best.y = _sea;
-            return _best;
+            best.y = sea;
+            return best;
         }
 
         /// <summary>
@@ -170,14 +170,14 @@ namespace TradeWind
         public void ApplySize()
         {
             if (m_container == null) { m_container = GetComponent<Container>(); }
-            Inventory _inv = m_container != null ? m_container.GetInventory() : null;
+            Inventory inv = m_container != null ? m_container.GetInventory() : null;
             // Returning here leaves m_sized false, so the resize is tried again next frame.
-            if (_inv == null) { return; }
-            int _height = HeightFor(Tier);
+            if (inv == null) { return; }
+            int height = HeightFor(Tier);
             m_container.m_width = 8;
-            m_container.m_height = _height;
+            m_container.m_height = height;
             m_container.m_privacy = Container.PrivacySetting.Public;
-            if (_inv.GetHeight() < _height) { _inv.SetHeight(_height); }
+            if (inv.GetHeight() < height) { inv.SetHeight(height); }
             m_sized = true;
         }
 
@@ -194,44 +194,44 @@ namespace TradeWind
         {
             // An empty prefab or a non-positive amount counts as stored, and nothing is written.
             if (string.IsNullOrEmpty(prefab) || amount <= 0) { return true; }
-            List<TradeWindCargoItem> _items = ReadIncoming();
-            for (int i = 0; i < _items.Count; ++i) {
+            List<TradeWindCargoItem> items = ReadIncoming();
+            for (int i = 0; i < items.Count; ++i) {
                 // Adding to a good already queued never needs a free slot, and only the first
                 // matching entry grows.
-                if (_items[i] != null && _items[i].Prefab == prefab) { _items[i].Stack += amount; WriteIncoming(_items); return true; }
+                if (items[i] != null && items[i].Prefab == prefab) { items[i].Stack += amount; WriteIncoming(items); return true; }
             }
             // Capacity counts distinct goods, not item totals, and is measured against the current
             // tier's SlotCount.
-            if (_items.Count >= SlotCount) { return false; }
-            _items.Add(new TradeWindCargoItem(prefab, amount));
-            WriteIncoming(_items);
+            if (items.Count >= SlotCount) { return false; }
+            items.Add(new TradeWindCargoItem(prefab, amount));
+            WriteIncoming(items);
             return true;
         }
 
         /// <summary>Moves one queued stack into the player's inventory.</summary>
         public string TakeIncoming(int index)
         {
-            List<TradeWindCargoItem> _items = ReadIncoming();
-            if (index < 0 || index >= _items.Count || _items[index] == null) { return "Nothing in that slot."; }
-            Player _p = Player.m_localPlayer;
-            if (_p == null || _p.GetInventory() == null) { return "No inventory."; }
-            TradeWindCargoItem _item = _items[index];
-            GameObject _prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(_item.Prefab) : null;
-            if (_prefab == null) { return "That good is missing."; }
+            List<TradeWindCargoItem> items = ReadIncoming();
+            if (index < 0 || index >= items.Count || items[index] == null) { return "Nothing in that slot."; }
+            Player player = Player.m_localPlayer;
+            if (player == null || player.GetInventory() == null) { return "No inventory."; }
+            TradeWindCargoItem item = items[index];
+            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(item.Prefab) : null;
+            if (prefab == null) { return "That good is missing."; }
             // The whole stack must fit. On failure the queue is left untouched.
-            if (!_p.GetInventory().AddItem(_prefab, _item.Stack)) { return "Your inventory is full."; }
-            _items.RemoveAt(index);
-            WriteIncoming(_items);
-            return "Took " + _item.Stack + " " + _item.Prefab + ".";
+            if (!player.GetInventory().AddItem(prefab, item.Stack)) { return "Your inventory is full."; }
+            items.RemoveAt(index);
+            WriteIncoming(items);
+            return "Took " + item.Stack + " " + item.Prefab + ".";
         }
 
         private List<TradeWindCargoItem> ReadIncoming()
         {
-            string _raw = GetString(KeyIncoming, "");
-            if (string.IsNullOrEmpty(_raw)) { return new List<TradeWindCargoItem>(); }
+            string raw = GetString(KeyIncoming, "");
+            if (string.IsNullOrEmpty(raw)) { return new List<TradeWindCargoItem>(); }
             // Malformed or null JSON reads as an empty queue. The next write then replaces the
             // stored text.
-            try { return Newtonsoft.Json.JsonConvert.DeserializeObject<List<TradeWindCargoItem>>(_raw) ?? new List<TradeWindCargoItem>(); }
+            try { return Newtonsoft.Json.JsonConvert.DeserializeObject<List<TradeWindCargoItem>>(raw) ?? new List<TradeWindCargoItem>(); }
             catch (Exception) { return new List<TradeWindCargoItem>(); }
         }
 

@@ -180,9 +180,9 @@ namespace TradeWind
                 HoldOutside(phase);
                 return;
             }
-            bool sailing = phase == (int)TradeWindPhase.Outbound;
+            bool outbound = phase == (int)TradeWindPhase.Outbound;
             bool returning = phase == (int)TradeWindPhase.Returning;
-            if (!sailing && !returning)
+            if (!outbound && !returning)
             {
                 if (!m_ship.HasRoute)
                 {
@@ -201,11 +201,11 @@ namespace TradeWind
             Vector3 target = new Vector3(m_ship.GetFloat(TradeWindShip.KeyBx, 0f), m_ship.GetFloat(TradeWindShip.KeyBy, 0f), m_ship.GetFloat(TradeWindShip.KeyBz, 0f));
             // Fraction of the trip elapsed in real UTC time. For example, 30 s into a 120 s trip
             // gives 0.25. It is clamped, so the boat holds at the end after the ETA.
-            float eta = Mathf.Clamp01((float)((System.DateTime.UtcNow.Ticks - depart) / (double)System.TimeSpan.TicksPerSecond / etaTotal));
+            float progress = Mathf.Clamp01((float)((System.DateTime.UtcNow.Ticks - depart) / (double)System.TimeSpan.TicksPerSecond / etaTotal));
             Vector3 heading;
             string text = m_ship.GetString(TradeWindShip.KeyPath, "");
             // Returning runs the same path backwards, so the heading is flipped.
-            Vector3 pos = Along(text, origin, target, returning ? 1f - eta : eta, out heading);
+            Vector3 pos = Along(text, origin, target, returning ? 1f - progress : progress, out heading);
             if (returning)
             {
                 heading = -heading;
