@@ -93,7 +93,7 @@ namespace TradeWind
 
             if (string.IsNullOrEmpty(json))
             {
-                Logger.LogWarning($"Trade Wind: no JSON chunk found in GLB.");
+                Logger.LogWarning("Trade Wind: no JSON chunk found in GLB.");
                 return null;
             }
 
@@ -110,7 +110,7 @@ namespace TradeWind
                 GLTFRoot gltf = JsonConvert.DeserializeObject<GLTFRoot>(json);
                 if (gltf == null)
                 {
-                    Logger.LogWarning($"Trade Wind: failed to parse GLTF JSON.");
+                    Logger.LogWarning("Trade Wind: failed to parse GLTF JSON.");
                     UnityEngine.Object.Destroy(root);
                     return null;
                 }
@@ -384,18 +384,17 @@ namespace TradeWind
                     // Renderer.bounds is world-space, so node transforms and root's own transform
                     // are included.
                     Bounds rendererBounds = allRenderers[r].bounds;
-                    Vector3 rendererSize = rendererBounds.size;
                     // Renderers under 0.01 across (squared size under 0.0001) are skipped so empty
                     // or collapsed meshes at the origin don't stretch the bounds.
-                    if (rendererSize.sqrMagnitude < 0.0001f) continue;
+                    if (rendererBounds.size.sqrMagnitude < 0.0001f) continue;
                     if (!hasBounds)
                     {
-                        bounds = allRenderers[r].bounds;
+                        bounds = rendererBounds;
                         hasBounds = true;
                     }
                     else
                     {
-                        bounds.Encapsulate(allRenderers[r].bounds);
+                        bounds.Encapsulate(rendererBounds);
                     }
                 }
 
@@ -545,7 +544,7 @@ namespace TradeWind
                 if (cellSize < 0.00001f) break;
 
                 Dictionary<long, int> remap = new Dictionary<long, int>(4096);
-                List<Vector3> cellAveragePositions = new List<Vector3>(4096);
+                List<Vector3> cellPositions = new List<Vector3>(4096);
                 List<int> oldIndexToCell = new List<int>(vertices.Length);
 
                 for (int oldIndex = 0; oldIndex < vertices.Length; oldIndex++)
@@ -561,11 +560,11 @@ namespace TradeWind
 
                     if (!remap.TryGetValue(key, out int cellIndex))
                     {
-                        cellIndex = cellAveragePositions.Count;
+                        cellIndex = cellPositions.Count;
                         remap.Add(key, cellIndex);
                         // A cell takes the position of the first vertex that falls into it. Later
                         // vertices in the same cell only map to it.
-                        cellAveragePositions.Add(p);
+                        cellPositions.Add(p);
                     }
                     oldIndexToCell.Add(cellIndex);
                 }
@@ -602,9 +601,9 @@ namespace TradeWind
                     long triangleKey = ((long)min << 42) | ((long)mid << 21) | (uint)max;
                     if (!seenTriangles.Add(triangleKey)) continue;
 
-                    Vector3 va = cellAveragePositions[a];
-                    Vector3 vb = cellAveragePositions[b];
-                    Vector3 vc = cellAveragePositions[c];
+                    Vector3 va = cellPositions[a];
+                    Vector3 vb = cellPositions[b];
+                    Vector3 vc = cellPositions[c];
                     Vector3 faceNormal = Vector3.Cross(vb - va, vc - va);
                     // Drops faces whose corners are distinct cells but nearly collinear.
                     if (faceNormal.sqrMagnitude < 0.0000000000001f) continue;
@@ -744,8 +743,7 @@ namespace TradeWind
             // A _Cull value of 0 turns face culling off, so both sides render whatever the
             // winding.
             if (material.HasProperty("_Cull")) material.SetFloat("_Cull", 0f);
-            // 2000 is Unity's opaque Geometry queue.
-            material.renderQueue = 2000;
+            material.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Geometry;
 
             if (albedo != null)
             {

@@ -22,6 +22,11 @@ namespace UnityEngine.Rendering
         UInt16 = 0,
         UInt32 = 1
     }
+
+    public enum RenderQueue
+    {
+        Geometry = 2000
+    }
 }
 
 namespace UnityEngine.SceneManagement
