@@ -168,12 +168,12 @@ namespace TradeWind
             {
                 string name = ghost.name;
                 if (ghost.GetComponent<TradeWindDock>() != null
-                    || IsNamed(name, "TradeWindDock"))
+                    || IsNamed(name, TradeWindPlugin.DockPrefabName))
                 {
                     return 1;
                 }
 
-                if (IsNamed(name, "TradeWindShip"))
+                if (IsNamed(name, TradeWindPlugin.ShipPrefabName))
                 {
                     return 2;
                 }

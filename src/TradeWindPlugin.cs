@@ -218,7 +218,7 @@ namespace TradeWind
                 return;
             }
 
-            string glbPath = TradeWindAppearance.FindModelPath("tradedock.glb");
+            string glbPath = TradeWindAppearance.FindModelPath(TradeWindAppearance.ModelFileName);
             GameObject model = null;
             if (!string.IsNullOrEmpty(glbPath))
             {
@@ -355,7 +355,7 @@ namespace TradeWind
                 return;
             }
 
-            string glbPath = TradeWindAppearance.FindModelPath("thetradeship.glb");
+            string glbPath = TradeWindAppearance.FindModelPath(TradeWindAppearance.ShipModelFileName);
             GameObject model = null;
             if (!string.IsNullOrEmpty(glbPath))
             {

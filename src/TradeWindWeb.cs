@@ -224,9 +224,9 @@ internal static class TradeWindWeb
                 ZDO zdo = ZDOMan.instance?.GetZDO(zid);
                 if (zdo != null)
                 {
-                    nickname = zdo.GetString("TradeWind_name");
-                    load = zdo.GetZDOID("TradeWind_load");
-                    unload = zdo.GetZDOID("TradeWind_unload");
+                    nickname = zdo.GetString(TradeWindDock.KeyName);
+                    load = zdo.GetZDOID(TradeWindDock.KeyLoad);
+                    unload = zdo.GetZDOID(TradeWindDock.KeyUnload);
                 }
             }
 
@@ -287,7 +287,7 @@ internal static class TradeWindWeb
 
         return new
         {
-            version = "0.4.0",
+            version = TradeWindPlugin.PluginVersion,
             docks,
             containers,
             ships,
