@@ -6,7 +6,6 @@ namespace TradeWind
     {
         public bool Interact(Humanoid character, bool hold, bool alt)
         {
-
             // The dock is looked up on the root object, so this component can sit on any child of
             // the dock.
             TradeWindDock dock = transform.root != null ? transform.root.GetComponent<TradeWindDock>() : null;
@@ -15,10 +14,12 @@ namespace TradeWind
             if (TradeWindGui.ChestModifier(alt))
             {
                 TradeWindGui.OpenStorage(dock);
-            } else {
+            }
+            else
+            {
                 TradeWindGui.OpenFor(dock);
             }
-        return true;
+            return true;
         }
         public bool UseItem(Humanoid user, ItemDrop.ItemData item)
         {
@@ -27,7 +28,7 @@ namespace TradeWind
         }
         public string GetHoverText()
         {
-            return "[E] Trade routes" + "\n[Shift+E] Outgoing storage";
+            return "[E] Trade routes\n[Shift+E] Outgoing storage";
         }
         public string GetHoverName()
         {

@@ -202,7 +202,7 @@ namespace TradeWind
         }
 
         // Used by Harbor Hall: the page renders inside the hall's window.
-        public static void DrawHosted(UnityEngine.Rect panel)
+        public static void DrawHosted(Rect panel)
         {
             if (Player.m_localPlayer == null) return;
             Ensure();
@@ -247,7 +247,7 @@ namespace TradeWind
         }
 
         // The harbors in the world, and the way back to each one's sheet.
-        private static void DrawHarborList(UnityEngine.Rect r)
+        private static void DrawHarborList(Rect r)
         {
             DrawCard(r, "HARBORS", TradeWindDock.All.Count.ToString());
             List<TradeWindDock> docks = TradeWindDock.All;

@@ -54,9 +54,7 @@ namespace TradeWind
 
         public float GetHoverOffset()
         {
-
             return 0f;
-
         }
     }
 }

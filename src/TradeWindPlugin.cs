@@ -762,7 +762,7 @@ namespace TradeWind
             OnVanillaPrefabsAvailable();
         }
 
-		private void OnGUI()
+        private void OnGUI()
         {
             if (!Enabled.Value)
             {

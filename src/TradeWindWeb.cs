@@ -532,7 +532,7 @@ box.appendChild(row);
 }
 function renderNewRoute(){
 ['origin','dest','ship'].forEach(function(id){var s=$('#'+id);var cur=s.value;s.innerHTML='';
-var list=id==='ship'?S.ships:(id==='origin'?S.docks:S.docks);
+var list=id==='ship'?S.ships:S.docks;
 (list||[]).forEach(function(d){var o=mk('option','',d.name||(d.zdo.slice(-4)));o.value=d.zdo;s.appendChild(o)});
 if(cur)s.value=cur;
 });
