@@ -121,7 +121,7 @@ internal static class TradeWindWeb
         {
             // Fields left null by a missing or bad body are passed straight to the manager. Its
             // returned string is the message the page shows.
-            DockReq req = ReadBody<DockReq>(ctx);
+            RenameReq req = ReadBody<RenameReq>(ctx);
             string msg = TradeWindPlugin.RunOnMain(() => TradeWindManager.RenameDock(req.zdo, req.name));
             RespondJson(ctx.Response, msg);
             return;
@@ -137,7 +137,7 @@ internal static class TradeWindWeb
 
         if (method == "POST" && path == "/container/rename")
         {
-            DockReq req = ReadBody<DockReq>(ctx);
+            RenameReq req = ReadBody<RenameReq>(ctx);
             string msg = TradeWindPlugin.RunOnMain(() => TradeWindManager.RenameContainer(req.zdo, req.name));
             RespondJson(ctx.Response, msg);
             return;
@@ -145,7 +145,7 @@ internal static class TradeWindWeb
 
         if (method == "POST" && path == "/ship/rename")
         {
-            DockReq req = ReadBody<DockReq>(ctx);
+            RenameReq req = ReadBody<RenameReq>(ctx);
             string msg = TradeWindPlugin.RunOnMain(() => TradeWindManager.RenameShip(req.zdo, req.name));
             RespondJson(ctx.Response, msg);
             return;
@@ -368,7 +368,7 @@ internal static class TradeWindWeb
     /// <summary>
     /// Field names must match the JSON keys the page posts: zdo, name, role, container and id.
     /// </summary>
-    private class DockReq { public string zdo; public string name; }
+    private class RenameReq { public string zdo; public string name; }
     private class AssignReq { public string zdo; public string role; public string container; }
     private class CreateReq { public string name; public string origin; public string destination; public string ship; }
     private class IdReq { public string id; }
