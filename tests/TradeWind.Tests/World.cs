@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using Game;
-using TradeWind;
 using UnityEngine;
 using Xunit;
 
